@@ -156,6 +156,11 @@ namespace EclipseLauncher
         public List<VerifyCacheEntry> Files { get; set; }
     }
 
+    /// <summary>
+    /// All members are public get/set properties with an implicit parameterless constructor. A
+    /// record built from input that leaves a field out keeps null strings and a zero Size, so
+    /// consumers must allow for a null Path or Md5.
+    /// </summary>
     public sealed class VerifyCacheEntry
     {
         public string Path { get; set; }
