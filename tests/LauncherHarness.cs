@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
@@ -14,9 +15,9 @@ namespace EclipseLauncher.Tests
     {
         public static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
 
-        public static LauncherForm Start(string launcherJson)
+        public static LauncherForm Start(object launcherJson)
         {
-            File.WriteAllText(Path.Combine(Root, "launcher.json"), launcherJson);
+            File.WriteAllText(Path.Combine(Root, "launcher.json"), new JavaScriptSerializer().Serialize(launcherJson));
             LauncherForm form = new LauncherForm();
             form.Show();
             return form;

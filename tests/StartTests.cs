@@ -9,7 +9,7 @@ namespace EclipseLauncher.Tests
         [Fact]
         public void StartOpensTheWindowAndReportsAFailedUpdate()
         {
-            using (LauncherForm form = LauncherHarness.Start("{\"ManifestUrl\": \"\"}"))
+            using (LauncherForm form = LauncherHarness.Start(new { ManifestUrl = "" }))
             {
                 LauncherHarness.PumpUntil(() => LauncherHarness.Idle(form), 20);
                 Assert.Equal(new Size(824, 520), form.ClientSize);
