@@ -1,20 +1,25 @@
 #!/usr/bin/env bash
-# Stand-in for the game's update server: lays out a few game files and their manifest.json in
+# Stand-ins for the game's servers. Update server: lays out a few game files (the game client's
+# stand-in, stubs/game-client.cs built with mcs, as System/L2.exe) and their manifest.json in
 # stubs/update-server/www and serves them with Debian's nginx on 127.0.0.1:8080 (HTTP Range
-# answers 206). Run again to lay out and start anew.
+# answers 206). Login server: a TCP listener on 127.0.0.1:2106, Debian's netcat-openbsd.
+# Run again to lay out and start anew.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 dir="$here/update-server"
 www="$dir/www"
 
-[ -f "$dir/nginx.pid" ] && kill "$(cat "$dir/nginx.pid")" 2>/dev/null || true
+for pid in "$dir/nginx.pid" "$dir/nc.pid"; do
+    [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null || true
+done
 rm -rf "$dir" && mkdir -p "$www/files/System" "$www/files/Maps"
 
 printf '[Game]\nLanguage=English\nServer=127.0.0.1\n' > "$www/files/System/l2.ini"
 for i in $(seq 1 80000); do printf 'map cell %08d terrain stone water grass sand\n' "$i"; done > "$www/files/Maps/world.dat"
+mcs -out:"$www/files/System/L2.exe" "$here/game-client.cs"
 
 files=""
-for path in System/l2.ini Maps/world.dat; do
+for path in System/L2.exe System/l2.ini Maps/world.dat; do
     md5=$(md5sum "$www/files/$path" | cut -d' ' -f1)
     size=$(stat -c %s "$www/files/$path")
     files="$files${files:+,}
@@ -61,3 +66,6 @@ http {
 CONF
 nginx -c "$dir/nginx.conf"
 echo "update server: http://127.0.0.1:8080/manifest.json"
+nc -dlk 127.0.0.1 2106 > /dev/null 2>&1 &
+echo $! > "$dir/nc.pid"
+echo "login server: 127.0.0.1:2106"

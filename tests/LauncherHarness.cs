@@ -23,6 +23,18 @@ namespace EclipseLauncher.Tests
             return form;
         }
 
+        public static LauncherForm StartIdle(object launcherJson)
+        {
+            LauncherForm form = Start(launcherJson);
+            PumpUntil(() => Idle(form), 30);
+            return form;
+        }
+
+        public static void Click(LauncherForm form, int x, int y)
+        {
+            Call(form, "HandleLauncherClick", form, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+        }
+
         public static void PumpUntil(Func<bool> done, int seconds)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);

@@ -9,9 +9,8 @@ namespace EclipseLauncher.Tests
         [Fact]
         public void StartOpensTheWindowAndReportsAFailedUpdate()
         {
-            using (LauncherForm form = LauncherHarness.Start(new { ManifestUrl = "" }))
+            using (LauncherForm form = LauncherHarness.StartIdle(new { ManifestUrl = "" }))
             {
-                LauncherHarness.PumpUntil(() => LauncherHarness.Idle(form), 20);
                 Assert.Equal(new Size(824, 520), form.ClientSize);
                 Assert.StartsWith("Update failed: ", LauncherHarness.Status(form));
                 Assert.True(LauncherHarness.Field<Control>(form, "_playButton").Enabled);

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 using Xunit;
 
 namespace EclipseLauncher.Tests
@@ -54,9 +53,7 @@ namespace EclipseLauncher.Tests
         {
             manifest.BaseUrl = _server.Url + "files/";
             _server.Files["/manifest.json"] = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(manifest));
-            LauncherForm form = LauncherHarness.Start(new { ManifestUrl = _server.Url + "manifest.json" });
-            LauncherHarness.PumpUntil(() => LauncherHarness.Idle(form), 30);
-            return form;
+            return LauncherHarness.StartIdle(new { ManifestUrl = _server.Url + "manifest.json" });
         }
 
         private Manifest BothFiles()
@@ -162,7 +159,7 @@ namespace EclipseLauncher.Tests
             using (LauncherForm form = Update(manifest))
             {
                 form.Refresh();
-                LauncherHarness.Call(form, "HandleLauncherClick", form, new MouseEventArgs(MouseButtons.Left, 1, 34 + 18 * 2 + 4, 94 + 190 - 62 + 4, 0));
+                LauncherHarness.Click(form, 34 + 18 * 2 + 4, 94 + 190 - 62 + 4);
                 Assert.Equal(2, LauncherHarness.Field<int>(form, "_newsIndex"));
             }
         }
