@@ -61,11 +61,11 @@ namespace EclipseLauncher.Tests
             return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
 
-        public static object Call(object target, string name, params object[] args)
+        public static void Call(object target, string name, params object[] args)
         {
             try
             {
-                return target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+                target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
             }
             catch (TargetInvocationException ex)
             {
