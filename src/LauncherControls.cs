@@ -37,7 +37,7 @@ namespace EclipseLauncher
             get { return _value; }
             set
             {
-                _value = Math.Max(0, Math.Min(100, value));
+                _value = value;
                 Invalidate();
             }
         }
