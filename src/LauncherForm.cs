@@ -1319,7 +1319,7 @@ namespace EclipseLauncher
                         worker.ReportProgress((int)((i + 1) / (double)filesToUpdate.Count * 100), "Updated " + relative);
                         continue;
                     }
-                    if (tempLength > file.Size)
+                    if (tempLength >= file.Size)
                     {
                         SafeDelete(tempPath);
                     }

@@ -7,7 +7,8 @@ using System.Threading;
 
 namespace EclipseLauncher.Tests
 {
-    // Serves the test's manifest and files on 127.0.0.1, with HTTP Range (206), and logs each request.
+    // Serves the test's manifest and files on 127.0.0.1, with HTTP Range (206, or 416 from the end on), and logs
+    // each request.
     internal sealed class TestServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
@@ -54,6 +55,12 @@ namespace EclipseLauncher.Tests
                     continue;
                 }
                 int start = range == null ? 0 : int.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
+                if (range != null && start >= body.Length)
+                {
+                    context.Response.StatusCode = 416;
+                    context.Response.Close();
+                    continue;
+                }
                 if (range != null)
                 {
                     context.Response.StatusCode = 206;

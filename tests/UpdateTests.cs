@@ -115,6 +115,18 @@ namespace EclipseLauncher.Tests
         }
 
         [Fact]
+        public void FullSizeDownloadWithAWrongHashIsDownloadedAnew()
+        {
+            Directory.CreateDirectory(Local("Game/Maps"));
+            File.WriteAllBytes(Local("Game/Maps/world.dat.download"), new byte[_map.Length]);
+            using (LauncherForm form = Update(BothFiles()))
+            {
+                Assert.Equal("All files are up to date", LauncherHarness.Status(form));
+                Assert.Equal(Md5(_map), Md5(File.ReadAllBytes(Local("Game/Maps/world.dat"))));
+            }
+        }
+
+        [Fact]
         public void HashMismatchFailsAndMovesNothingIntoPlace()
         {
             Manifest manifest = new Manifest { Files = new List<ManifestFile> { Listed("Game/System/l2.ini", _map) } };
