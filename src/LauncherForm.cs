@@ -1487,9 +1487,13 @@ namespace EclipseLauncher
             bool retriedFromScratch = false;
             while (true)
             {
-                _downloadWatch = Stopwatch.StartNew();
-                _speedLastBytes = 0;
-                _smoothedSpeedBytesPerSecond = 0;
+                Action resetSpeed = delegate
+                {
+                    _downloadWatch = Stopwatch.StartNew();
+                    _speedLastBytes = 0;
+                    _smoothedSpeedBytesPerSecond = 0;
+                };
+                BeginInvoke(resetSpeed);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.UserAgent = "LanleRaLauncher/1.0";
                 request.ReadWriteTimeout = 30000;
