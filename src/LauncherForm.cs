@@ -24,14 +24,13 @@ namespace EclipseLauncher
         private readonly string _verifyCachePath;
         private LauncherConfig _config;
         private Dictionary<string, VerifyCacheEntry> _verifyCache;
-        private AuraProgressBar _progressHost;
+        private AuraProgressBar _progressBar;
         private Label _statusLabel;
         private Label _updateLabel;
         private ServerStatusBadge _serverStatusBadge;
         private Label _speedLabel;
         private Label _countLabel;
         private System.Windows.Forms.Timer _auraTimer;
-        private int _progressValue;
         private Control _playButton;
         private Control _updateButton;
         private Image _backgroundImage;
@@ -159,10 +158,10 @@ namespace EclipseLauncher
             _serverStatusBadge.Location = new Point(454, 10);
             _serverStatusBadge.Size = new Size(168, 24);
 
-            _progressHost = new AuraProgressBar();
-            _progressHost.Location = new Point(158, 470);
-            _progressHost.Size = new Size(474, 16);
-            _progressHost.BackColor = Color.Transparent;
+            _progressBar = new AuraProgressBar();
+            _progressBar.Location = new Point(158, 470);
+            _progressBar.Size = new Size(474, 16);
+            _progressBar.BackColor = Color.Transparent;
 
             _footerPlayRect = new Rectangle(676, 462, 132, 38);
             _footerUpdateRect = new Rectangle(16, 462, 120, 38);
@@ -190,13 +189,13 @@ namespace EclipseLauncher
             Controls.Add(_updateLabel);
             Controls.Add(_serverStatusBadge);
             Controls.Add(_statusLabel);
-            Controls.Add(_progressHost);
+            Controls.Add(_progressBar);
 
             _auraTimer = new System.Windows.Forms.Timer();
             _auraTimer.Interval = 35;
             _auraTimer.Tick += delegate
             {
-                _progressHost.StepAura();
+                _progressBar.StepAura();
                 if (!_manifestLoaded)
                 {
                     Invalidate();
@@ -1570,8 +1569,7 @@ namespace EclipseLauncher
 
         private void SetProgress(int value)
         {
-            _progressValue = Math.Max(0, Math.Min(100, value));
-            _progressHost.Value = _progressValue;
+            _progressBar.Value = Math.Max(0, Math.Min(100, value));
         }
 
         private bool HashMatches(string path, string expected)
