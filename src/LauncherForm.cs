@@ -1247,13 +1247,11 @@ namespace EclipseLauncher
         private void UpdateFiles(BackgroundWorker worker)
         {
             worker.ReportProgress(0, "Checking updates...");
-            string manifestJson;
             Manifest manifest;
             using (WebClient client = new WebClient())
             {
                 client.Headers.Add("User-Agent", "LanleRaLauncher/1.0");
-                manifestJson = client.DownloadString(_config.ManifestUrl);
-                manifest = new JavaScriptSerializer().Deserialize<Manifest>(manifestJson);
+                manifest = new JavaScriptSerializer().Deserialize<Manifest>(client.DownloadString(_config.ManifestUrl));
             }
 
             if (manifest == null || manifest.Files == null)
@@ -1616,8 +1614,7 @@ namespace EclipseLauncher
             {
                 return "All files are up to date";
             }
-            FileLockedForUpdateException lockedError = error as FileLockedForUpdateException;
-            if (lockedError != null)
+            if (error is FileLockedForUpdateException)
             {
                 return "To update, close the open game client and try again.";
             }
@@ -1805,7 +1802,6 @@ namespace EclipseLauncher
             button.Accent = Color.FromArgb(88, 154, 178);
             button.FillTop = Color.FromArgb(12, 18, 23);
             button.FillBottom = Color.FromArgb(7, 9, 12);
-            button.Font = new Font("Segoe UI Semibold", h < 32 ? 8F : (h < 40 ? 9F : 10F), FontStyle.Regular);
             return button;
         }
 
