@@ -675,8 +675,7 @@ namespace EclipseLauncher
                 _newsIndex = 0;
             }
             NewsItem item = _config.NewsItems[_newsIndex];
-            NewsCardPalette palette = GetNewsPalette(_newsIndex);
-            Rectangle readButton = new Rectangle(_newsRect.X, _newsRect.Bottom - 40, 88, 26);
+            Rectangle tagRect = new Rectangle(_newsRect.X, _newsRect.Bottom - 40, 88, 26);
             Rectangle readMoreButton = new Rectangle(_newsRect.X + 92, _newsRect.Bottom - 40, 84, 26);
             string tag = string.IsNullOrWhiteSpace(item.Tag) ? "NEWS" : item.Tag.ToUpperInvariant();
             using (Font tagFont = new Font("Segoe UI Semibold", 7, FontStyle.Regular))
@@ -688,13 +687,13 @@ namespace EclipseLauncher
                 TextRenderer.DrawText(graphics, item.Title ?? "", titleFont, titleRect, Color.FromArgb(232, 224, 210), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
                 Rectangle bodyRect = new Rectangle(_newsRect.X, _newsRect.Y + 68, _newsRect.Width, 72);
                 TextRenderer.DrawText(graphics, item.Subtitle ?? "", bodyFont, bodyRect, Color.FromArgb(154, 148, 140), TextFormatFlags.EndEllipsis | TextFormatFlags.WordBreak);
-                using (SolidBrush readButtonBrush = new SolidBrush(Color.FromArgb(80, 16, 21, 28)))
+                using (SolidBrush tagBrush = new SolidBrush(Color.FromArgb(80, 16, 21, 28)))
                 using (SolidBrush readMoreButtonBrush = new SolidBrush(Color.FromArgb(65, 16, 21, 28)))
                 {
-                    graphics.FillRectangle(readButtonBrush, readButton);
+                    graphics.FillRectangle(tagBrush, tagRect);
                     graphics.FillRectangle(readMoreButtonBrush, readMoreButton);
                 }
-                TextRenderer.DrawText(graphics, tag, tagFont, readButton, Color.FromArgb(150, 142, 132), TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                TextRenderer.DrawText(graphics, tag, tagFont, tagRect, Color.FromArgb(150, 142, 132), TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 TextRenderer.DrawText(graphics, "READ MORE", buttonFont, readMoreButton, Color.FromArgb(162, 151, 138), TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
             DrawNewsDots(graphics);
